@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+
+namespace Device.NetSapiens.Client.DTO.Json
+{
+    public class ConfigDto
+    {
+        [JsonProperty("config_name")]
+        public string ConfigName { get; set; }
+
+        [JsonProperty("config_value")]
+        public string ConfigValue { get; set; }
+    }
+}
