@@ -16,7 +16,7 @@ namespace Device.NetSapiens
             Name = cq.description;
         }
 
-        public NetSapiensCallCenter(uc.IAgentFeature parent, CallQueueDto cq) : base(parent, cq.QueueName)
+        public NetSapiensCallCenter(uc.IAgentFeature parent, Device.NetSapiens.Client.DTO.Json.CallQueueDto cq) : base(parent, cq.QueueName)
         {
             PhoneNumber = cq.QueueName;
             Name = cq.Description;

@@ -84,14 +84,14 @@ namespace Device.NetSapiens.Client
 				{
 					Reconnection = false,
 					ConnectionTimeout = TimeSpan.FromMilliseconds(ConnectionTimeoutMilliseconds),
-					EIO = SocketIOClient.EngineIO.V3
+					EIO = 3
 				});
 
 			this.client.JsonSerializer = new SocketIOClient.Newtonsoft.Json.NewtonsoftJsonSerializer();
 			
 			this.client.OnAny(this.OnAny);
 
-			this.client.On(NetSapiensClient.Event.CALL,
+			this.client.On(EVENT_CALL,
 				this.OnCall);
 
 			this.client.OnError += OnError;

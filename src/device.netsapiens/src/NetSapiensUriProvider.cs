@@ -5,7 +5,7 @@ using UC.Common;
 using UC.Common.Branding;
 using UC.Common.Extensions;
 
-using Device.NetSapiens.Client.RestClient;
+using static Device.NetSapiens.Client.RestClient;
 using Heijden.Dns.Portable;
 using Heijden.DNS;
 

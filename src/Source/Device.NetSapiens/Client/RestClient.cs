@@ -228,6 +228,8 @@ public partial class RestClient : IDisposable
 
     public Task<string> GenericRequestForResultAsString(string obj, string action, IDictionary<string, string> dict = null) => GenericRequestForResultAsString(obj, action, (dict == null) ? new FormUrlEncodedContent(Enumerable.Empty<KeyValuePair<string, string>>()) : new FormUrlEncodedContent(dict));
 
+    public async Task<T> GenericRequestForResultAsJson<T>(string obj, string action, IDictionary<string, string> dict) => (await GenericRequestForResultAsString(obj, action, dict)).DeserializeFromJson<T>();
+
     public Task<NdpServerDto[]> GetNdpServer(string? cfgNdpServer = null) => GenericRequestForResultAsJson<NdpServerDto[]>("ndpserver", "read", DictionaryUtils.CreateStringDictionary().AddInlineIfNotDefault("cfg_ndpserver", cfgNdpServer));
 
     public Task<AgentDto[]> ReadAgent(string? queue = null, string? device = null) => GenericRequestForResultAsJson<AgentDto[]>("agent", "read", DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInlineIfNotDefault("device", device).AddInlineIfNotDefault("cfg_queue", queue));
