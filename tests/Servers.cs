@@ -1,7 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Device.NetSapiens;
 using UC.Common.Branding;
+using UC.Common.Configuration;
+using UC.Common.Device;
+using UC.Common.Device.Features;
 using Xunit;
 
 // Starts the NetSapiens server stand-in (and dnsmasq, where installed) for the tests that need them.
@@ -46,3 +52,35 @@ public sealed class Servers : IDisposable
 
 [CollectionDefinition("server")]
 public class ServerCollection : ICollectionFixture<Servers> { }
+
+// What the tests do as the host does: sign in through the provider, load a device, wait for what it reports.
+public static class Host
+{
+    public static LoginCredentials Creds(string user, string password) =>
+        new LoginCredentials { Username = user + "@uc.example", Password = password, Server = Servers.Url };
+
+    public static async Task<NetSapiensDevice> Load(string user, string password)
+    {
+        var creds = Creds(user, password);
+        await new NetSapiensProvider().GetUserProfile(creds);
+        var device = new NetSapiensDevice { KeepAliveInterval = TimeSpan.FromSeconds(1) };
+        await device.Load(new DeviceLoadInfo { Username = creds.Username, Password = creds.Password, Domain = "uc.example", Host = Servers.Url });
+        return device;
+    }
+
+    public static TelephonyFeature<NetSapiensDevice> Telephony(this NetSapiensDevice device) =>
+        (TelephonyFeature<NetSapiensDevice>)device.GetFeature(FeatureType.Telephony);
+
+    public static async Task<Call> CallIn(this NetSapiensDevice device, Func<Call, bool> match)
+    {
+        await Until(() => device.Telephony().CallHub.Calls.Any(match));
+        return device.Telephony().CallHub.Calls.Single(match);
+    }
+
+    public static async Task Until(Func<bool> probe)
+    {
+        for (var i = 0; i < 100 && !probe(); i++)
+            await Task.Delay(100);
+        Assert.True(probe());
+    }
+}

@@ -139,7 +139,7 @@ public partial class RestClient : IDisposable
 
     public static async Task<List<string>?> ResolveDns(string baseUri, string dnsServer)
     {
-        Response response = await new Resolver(dnsServer, 53).Query(dnsServer, QType.SRV, QClass.IN);
+        Response response = await new Resolver(dnsServer, 53).Query(new Uri(baseUri).Host, QType.SRV, QClass.IN);
         if (string.IsNullOrEmpty(response.Error) && response.RecordsSRV.Any())
         {
             Uri baseUri2 = new Uri(baseUri);
