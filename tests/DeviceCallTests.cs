@@ -11,8 +11,6 @@ using Xunit;
 [Collection("server")]
 public class DeviceCallTests
 {
-    private static readonly DialingEndpoint Endpoint = new DialingEndpoint(null);
-
     [Fact]
     public async Task DeviceConnectsWithItsOwnerContactsAndRefreshesAnExpiredToken()
     {
@@ -37,11 +35,11 @@ public class DeviceCallTests
         var alice = await Host.Load("1001", "alice-pass");
         try
         {
-            var call = await alice.Telephony().MakeCall(new PreparedNumber("5550100"), Endpoint);
+            var call = await alice.Telephony().MakeCall(new PreparedNumber("5550100"), Host.Endpoint);
             Assert.Equal((CallState.Proceeding, CallDirection.Outgoing, "1001", "5550100"), (call.CallState, call.Direction, call.CallerContact.Tel, call.CalledContact.Tel));
             await alice.Telephony().Hangup(call);
 
-            var feature = await alice.Telephony().FeatureCall(new PreparedNumber("*97"), Endpoint);
+            var feature = await alice.Telephony().FeatureCall(new PreparedNumber("*97"), Host.Endpoint);
             Assert.Equal((CallState.CallingOut, CallDirection.Outgoing), (feature.CallState, feature.Direction));
             await alice.CallIn(c => c.CalledContact?.Tel == "*97" && c != feature);
         }
@@ -55,11 +53,11 @@ public class DeviceCallTests
         var dave = await Host.Load("1004", "dave-pass");
         try
         {
-            var outgoing = await alice.Telephony().MakeCall(new PreparedNumber("1004"), Endpoint);
+            var outgoing = await alice.Telephony().MakeCall(new PreparedNumber("1004"), Host.Endpoint);
             var incoming = await dave.CallIn(c => c.CallState == CallState.Ringing);
             Assert.Equal((CallDirection.Incoming, "1001", "Alice Smith", "1004"), (incoming.Direction, incoming.CallerContact.Tel, incoming.CallerContact.Name, incoming.CalledContact.Tel));
 
-            await dave.Telephony().Answer(incoming, Endpoint);
+            await dave.Telephony().Answer(incoming, Host.Endpoint);
             await Host.Until(() => outgoing.CallState == CallState.AnsweredElsewhere && incoming.CallState == CallState.AnsweredElsewhere);
 
             await dave.Telephony().Hold(incoming);
@@ -84,14 +82,14 @@ public class DeviceCallTests
         var carol = await Host.Load("1003", "carol-pass");
         try
         {
-            var outgoing = await alice.Telephony().MakeCall(new PreparedNumber("1004"), Endpoint);
+            var outgoing = await alice.Telephony().MakeCall(new PreparedNumber("1004"), Host.Endpoint);
             await dave.Telephony().Deflect(await dave.CallIn(c => c.CallState == CallState.Ringing), new PreparedNumber("1003"));
             var atCarol = await carol.CallIn(c => c.CallState == CallState.Ringing);
             await Host.Until(() => !dave.Telephony().CallHub.Calls.Any() && outgoing.CalledContact.Tel == "1003");
 
-            await carol.Telephony().Answer(atCarol, Endpoint);
+            await carol.Telephony().Answer(atCarol, Host.Endpoint);
             await Host.Until(() => atCarol.CallState == CallState.AnsweredElsewhere);
-            await carol.Telephony().TransferBlind(atCarol, new PreparedNumber("1004"), Endpoint);
+            await carol.Telephony().TransferBlind(atCarol, new PreparedNumber("1004"), Host.Endpoint);
             Assert.Equal("1001", (await dave.CallIn(c => c.CallState == CallState.Ringing)).CallerContact.Tel);
             await Host.Until(() => !carol.Telephony().CallHub.Calls.Any() && outgoing.CalledContact.Tel == "1004");
             await alice.Telephony().Hangup(outgoing);
@@ -109,15 +107,15 @@ public class DeviceCallTests
         var carol = await Host.Load("1003", "carol-pass");
         try
         {
-            var outgoing = await alice.Telephony().MakeCall(new PreparedNumber("1004"), Endpoint);
+            var outgoing = await alice.Telephony().MakeCall(new PreparedNumber("1004"), Host.Endpoint);
             var held = await dave.CallIn(c => c.CallState == CallState.Ringing);
-            await dave.Telephony().Answer(held, Endpoint);
+            await dave.Telephony().Answer(held, Host.Endpoint);
             await Host.Until(() => held.CallState == CallState.AnsweredElsewhere);
             await dave.Telephony().Hold(held);
-            var consult = await dave.Telephony().MakeCall(new PreparedNumber("1003"), Endpoint);
+            var consult = await dave.Telephony().MakeCall(new PreparedNumber("1003"), Host.Endpoint);
             if (consultAnswered)
             {
-                await carol.Telephony().Answer(await carol.CallIn(c => c.CallState == CallState.Ringing), Endpoint);
+                await carol.Telephony().Answer(await carol.CallIn(c => c.CallState == CallState.Ringing), Host.Endpoint);
                 await Host.Until(() => consult.CallState == CallState.AnsweredElsewhere);
             }
 

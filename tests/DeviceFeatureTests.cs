@@ -12,8 +12,6 @@ using Xunit;
 [Collection("server")]
 public class DeviceFeatureTests
 {
-    private static readonly DialingEndpoint Endpoint = new DialingEndpoint(null);
-
     private static Task<CallHistoryItem[]> History(NetSapiensDevice device) =>
         ((CallHistoryFeature<NetSapiensDevice>)device.GetFeature(FeatureType.CallHistory)).FetchCallHistory();
 
@@ -24,13 +22,13 @@ public class DeviceFeatureTests
         var carol = await Host.Load("1003", "carol-pass");
         try
         {
-            var missed = await alice.Telephony().MakeCall(new PreparedNumber("1003"), Endpoint);
+            var missed = await alice.Telephony().MakeCall(new PreparedNumber("1003"), Host.Endpoint);
             await carol.CallIn(c => c.CallState == CallState.Ringing);
             await alice.Telephony().Hangup(missed);
 
-            var answered = await alice.Telephony().MakeCall(new PreparedNumber("1003"), Endpoint);
+            var answered = await alice.Telephony().MakeCall(new PreparedNumber("1003"), Host.Endpoint);
             await Task.Delay(1000);
-            await carol.Telephony().Answer(await carol.CallIn(c => c.CallState == CallState.Ringing), Endpoint);
+            await carol.Telephony().Answer(await carol.CallIn(c => c.CallState == CallState.Ringing), Host.Endpoint);
             await Host.Until(() => answered.CallState == CallState.AnsweredElsewhere);
             await alice.Telephony().Hangup(answered);
 
@@ -49,8 +47,8 @@ public class DeviceFeatureTests
         Branding.Current.Set(Branding.AddInternationalPrefix, "true");
         try
         {
-            await dave.Telephony().Hangup(await dave.Telephony().MakeCall(new PreparedNumber("12125550199"), Endpoint));
-            await dave.Telephony().Hangup(await dave.Telephony().MakeCall(new PreparedNumber("2125550199"), Endpoint));
+            await dave.Telephony().Hangup(await dave.Telephony().MakeCall(new PreparedNumber("12125550199"), Host.Endpoint));
+            await dave.Telephony().Hangup(await dave.Telephony().MakeCall(new PreparedNumber("2125550199"), Host.Endpoint));
 
             Assert.Equal(new[] { "2125550199", "+12125550199" }, (await History(dave)).Take(2).Select(h => h.CallerContact.Tel));
         }

@@ -56,6 +56,8 @@ public class ServerCollection : ICollectionFixture<Servers> { }
 // What the tests do as the host does: sign in through the provider, load a device, wait for what it reports.
 public static class Host
 {
+    public static readonly DialingEndpoint Endpoint = new DialingEndpoint(null);
+
     public static LoginCredentials Creds(string user, string password) =>
         new LoginCredentials { Username = user + "@uc.example", Password = password, Server = Servers.Url };
 
