@@ -80,6 +80,17 @@ public class ProviderTests
 
         var again = await _provider.GetDeviceProfiles(creds);
         Assert.Equal(suffix.Password, again.Single(p => p.DeviceType == DeviceType.Snapdragon).Password);
+
+        Branding.Current.Set(Branding.EnvironmentSetting.AssignedPBXServer, "pbx.uc.example:5080");
+        try
+        {
+            var created = (await _provider.GetDeviceProfiles(Host.Creds("1004", "dave-pass"))).Single(p => p.DeviceType == DeviceType.Snapdragon);
+            Assert.Equal(("1004uc", "pbx.uc.example", 5080), (created.Username, created.Server, created.Port));
+        }
+        finally
+        {
+            Branding.Current.Set(Branding.EnvironmentSetting.AssignedPBXServer, null);
+        }
     }
 
     [Fact]

@@ -195,7 +195,7 @@ const api = {
       if (!findSub(p.user, domain)) fail(404, 'no such subscriber');
       const aor = aorOf(p.device, domain);
       let d = db.devices.find(d => d.aor.toLowerCase() === aor);
-      if (!d) db.devices.push(d = { aor, aor_user: aor.slice(4).split('@')[0], subscriber_name: userOf(p.user), subscriber_domain: domain, authentication_key: rnd(8), user_agent: '' });
+      if (!d) db.devices.push(d = { aor, aor_user: aor.slice(4).split('@')[0], subscriber_name: userOf(p.user), subscriber_domain: domain, authentication_key: rnd(8) }); // never registered: no user_agent
       return deviceOut(d);
     },
   },

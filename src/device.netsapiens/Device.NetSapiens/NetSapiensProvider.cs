@@ -181,7 +181,7 @@ namespace Device.NetSapiens
                         .Where(d => d.SubscriberName.ToString() == subscriber.User)
                         .Select(d =>
                         {
-                            var useragent = d.UserAgent.ToLower();
+                            var useragent = d.UserAgent?.ToLower() ?? string.Empty;
                             // Remove dialing endpoints for teams connector and 
                             // netsapiens video - snap to by just removing from the list
                             // client will discover them in the profile.
@@ -242,8 +242,8 @@ namespace Device.NetSapiens
                             {
                                 Username    = d.AorUser,
                                 Password    = d.AuthenticationKey,
-                                Server      = ndpServer?.Hostname ?? pbxServer,
-                                Port        = ndpServer?.Port ?? 5060,
+                                Server      = pbxServer,
+                                Port        = pbxPort,
                                 Domain      = d.SubscriberDomain,
                                 Extension   = d.Aor.StripPrefix(Branding.NetSapiensProvider.PhoneNumberPrefix, StringComparison.OrdinalIgnoreCase).SplitLeft(Branding.NetSapiensProvider.Connector),
                                 DeviceType  = DeviceType.Snapdragon,
