@@ -360,15 +360,15 @@ namespace Device.NetSapiens
         private async Task<T> WithRestClient<T>(LoginCredentials creds, Func<RestClient, Task<T>> func)
         {
             var id          = CreatePrefTag(creds.Username, creds.Server);
-            var accessToken = Preferences.Default.GetString (Branding.NetSapiensConfigKey.AccessToken, id);
-            var refreshToken= Preferences.Default.GetString (Branding.NetSapiensConfigKey.RefreshToken, id);
-            var domain      = Preferences.Default.GetString (Branding.NetSapiensConfigKey.RestClientDomain, id);
-            var expiresIn   = Preferences.Default.GetDateTime(Branding.NetSapiensConfigKey.ExpiresIn, id)         ?? DateTime.MaxValue;
-            var apiVersion  = Preferences.Default.GetString(Branding.NetSapiensConfigKey.RestClientApiVersion, id);
-
             var exceptions  = new List<Exception>();
             using (await _asyncLock.LockAsync(id))
             {
+                var accessToken = Preferences.Default.GetString (Branding.NetSapiensConfigKey.AccessToken, id);
+                var refreshToken= Preferences.Default.GetString (Branding.NetSapiensConfigKey.RefreshToken, id);
+                var domain      = Preferences.Default.GetString (Branding.NetSapiensConfigKey.RestClientDomain, id);
+                var expiresIn   = Preferences.Default.GetDateTime(Branding.NetSapiensConfigKey.ExpiresIn, id)         ?? DateTime.MaxValue;
+                var apiVersion  = Preferences.Default.GetString(Branding.NetSapiensConfigKey.RestClientApiVersion, id);
+
                 var uriProvider = await NetSapiensUriProvider.CreateFromBranding(creds.Server);
                 while (uriProvider.MoveNext(false))
                 {
