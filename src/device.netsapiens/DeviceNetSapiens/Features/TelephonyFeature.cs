@@ -63,10 +63,10 @@ namespace Device.NetSapiens
                     var createCallInfo = new PendingCallInfo(destination.DialString, callKey);
 
                     _pendingCreateCallIds[callKey] = createCallInfo;
-                    await s!.RestClient!.MakeCall(s.Id, dialingEndpoint.Id, s.Domain, callKey, destination.DialString);
 
                     try
                     {
+                        await s!.RestClient!.MakeCall(s.Id, dialingEndpoint.Id, s.Domain, callKey, destination.DialString);
                         var call = await createCallInfo.Task(5000);
                         return call;
                     }
@@ -264,7 +264,7 @@ namespace Device.NetSapiens
                 var endpoint = outCallInfo.Match;
                 if (!endpoint.StartsWith(NetSapiensProvider.SipPrefix) && outCallInfo.ToUri.StartsWith(NetSapiensProvider.SipPrefix))
                 {
-                    endpoint = outCallInfo.FromUri;
+                    endpoint = outCallInfo.FromUri ?? outCallInfo.Uri;
                 }
 
                 var existingCall = (NetSapiensCall?)CallHub.GetCallById(callid);
