@@ -260,8 +260,8 @@ public partial class RestClient : IDisposable
     public Task<CallQueueDto[]> GetCallQueue() => GenericRequestForResultAsJson<CallQueueDto[]>("callqueue", "list", DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain));
 
     public Task<Cdr2Dto[]> GetCdr2(string user, string domain, DateTime startDate, DateTime endDate, int limit) => GenericRequestForResultAsJson<Cdr2Dto[]>("cdr2", "read", DictionaryUtils.CreateStringDictionary().AddInline("user", user + "@" + domain).AddInline("domain", domain)
-        .AddInline("start_date", string.Format("{0: yyyy-MM-dd HH:mm}", startDate))
-        .AddInline("end_date", string.Format("{0: yyyy-MM-dd HH:mm}", endDate))
+        .AddInline("start_date", string.Format("{0:yyyy-MM-dd HH:mm}", startDate))
+        .AddInline("end_date", string.Format("{0:yyyy-MM-dd HH:mm}", endDate))
         .AddInline("limit", limit.ToString()));
 
     public Task DeleteContact(string user, string? fn, string? ln, string? contactId) => GenericRequestForResultAsString("contact", "delete", DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInline("user", user)
