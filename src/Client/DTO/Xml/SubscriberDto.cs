@@ -1,6 +1,6 @@
 using System.Xml.Serialization;
 
-namespace Device.NetSapiens.Client.DTO 
+namespace Device.NetSapiens.Client.DTO.Xml 
 {
 	[System.SerializableAttribute()]
 	[System.ComponentModel.DesignerCategoryAttribute("code")]
