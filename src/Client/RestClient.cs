@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using System.Web;
 using Device.NetSapiens.Client.DTO.Json;
 using Heijden.DNS;
 using Heijden.Dns.Portable;
@@ -142,9 +144,9 @@ public partial class RestClient : IDisposable
         Response response = await new Resolver(dnsServer, 53).Query(new Uri(baseUri).Host, QType.SRV, QClass.IN);
         if (string.IsNullOrEmpty(response.Error) && response.RecordsSRV.Any())
         {
-            Uri baseUri2 = new Uri(baseUri);
-            return (from r in response.RecordsSRV.OrderBy((RecordSRV w) => w.PRIORITY).ThenBy((RecordSRV u) => u.WEIGHT)
-                    select new UriBuilder(baseUri2.Scheme, r.TARGET, r.PORT).ToString()).ToList();
+            Uri uri = new Uri(baseUri);
+            return (from r in response.RecordsSRV.OrderBy(w => w.PRIORITY).ThenBy(u => u.WEIGHT)
+                    select new UriBuilder(uri.Scheme, r.TARGET, r.PORT).ToString()).ToList();
         }
         return null;
     }
@@ -166,8 +168,8 @@ public partial class RestClient : IDisposable
             }));
             if (!string.IsNullOrEmpty(accessTokenDto.Mfa))
             {
-                string text = await mfaProvider();
-                if (string.IsNullOrEmpty(text))
+                string mfaCode = await mfaProvider();
+                if (string.IsNullOrEmpty(mfaCode))
                 {
                     throw new InvalidOperationException("MFA authentication is pending approval");
                 }
@@ -182,7 +184,7 @@ public partial class RestClient : IDisposable
                         { "mfa_type", accessTokenDto.MfaType },
                         { "mfa_vendor", accessTokenDto.MfaVendor },
                         { "mfa_token", accessTokenDto.AccessToken },
-                        { "mfa_code", text }
+                        { "mfa_code", mfaCode }
                     }));
                 }
                 catch (Exception ex)
@@ -193,10 +195,7 @@ public partial class RestClient : IDisposable
         }
         finally
         {
-            if (httpClient != null)
-            {
-                httpClient.Dispose();
-            }
+            httpClient.Dispose();
         }
         return new RestClient(new ClientStartupInfo
         {
@@ -211,18 +210,18 @@ public partial class RestClient : IDisposable
     public Task<string> GenericRequestForResultAsString(string obj, string action, HttpContent content, IDictionary<string, string>? urlParameters = null)
     {
         UriBuilder uriBuilder = new UriBuilder(new Uri(new Uri(UriProvider.BaseUri), "sapi/").ToString());
-        System.Collections.Specialized.NameValueCollection nameValueCollection = System.Web.HttpUtility.ParseQueryString(string.Empty);
-        nameValueCollection["_object"] = obj;
-        nameValueCollection["_action"] = action;
-        nameValueCollection["_output"] = "JSON";
+        NameValueCollection query = HttpUtility.ParseQueryString(string.Empty);
+        query["_object"] = obj;
+        query["_action"] = action;
+        query["_output"] = "JSON";
         if (urlParameters != null)
         {
             foreach (KeyValuePair<string, string> urlParameter in urlParameters)
             {
-                nameValueCollection[urlParameter.Key] = urlParameter.Value;
+                query[urlParameter.Key] = urlParameter.Value;
             }
         }
-        uriBuilder.Query = nameValueCollection.ToString();
+        uriBuilder.Query = query.ToString();
         return _httpClient.PostContentForResultAsString(uriBuilder.ToString(), content, StartupInfo.GetAuthorizationHeaders());
     }
 
@@ -230,11 +229,11 @@ public partial class RestClient : IDisposable
 
     public async Task<T> GenericRequestForResultAsJson<T>(string obj, string action, IDictionary<string, string> dict) => (await GenericRequestForResultAsString(obj, action, dict)).DeserializeFromJson<T>();
 
-    public Task<NdpServerDto[]> GetNdpServer(string? cfgNdpServer = null) => GenericRequestForResultAsJson<NdpServerDto[]>("ndpserver", "read", DictionaryUtils.CreateStringDictionary().AddInlineIfNotDefault("cfg_ndpserver", cfgNdpServer));
+    public Task<NdpServerDto[]> GetNdpServer(string? cfgNdpServer = null) => GenericRequestForResultAsJson<NdpServerDto[]>(ObjectNames.NdpServer, ActionNames.Read, DictionaryUtils.CreateStringDictionary().AddInlineIfNotDefault("cfg_ndpserver", cfgNdpServer));
 
-    public Task<AgentDto[]> ReadAgent(string? queue = null, string? device = null) => GenericRequestForResultAsJson<AgentDto[]>("agent", "read", DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInlineIfNotDefault("device", device).AddInlineIfNotDefault("cfg_queue", queue));
+    public Task<AgentDto[]> ReadAgent(string? queue = null, string? device = null) => GenericRequestForResultAsJson<AgentDto[]>(ObjectNames.Agent, ActionNames.Read, DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInlineIfNotDefault("device", device).AddInlineIfNotDefault("cfg_queue", queue));
 
-    public Task UpdateAgentState(string device, string entryAction, string entryOption, string? queue = null) => GenericRequestForResultAsString("agent", "update", DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInline("cfg_queue", queue).AddInline("device", device)
+    public Task UpdateAgentState(string device, string entryAction, string entryOption, string? queue = null) => GenericRequestForResultAsString(ObjectNames.Agent, ActionNames.Update, DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInline("cfg_queue", queue).AddInline("device", device)
         .AddInline("entry_action", entryAction)
         .AddInline("entry_option", entryOption));
 
@@ -244,32 +243,32 @@ public partial class RestClient : IDisposable
         StringContent stringContent = new StringContent(blob, Encoding.UTF8, "application/json");
         stringContent.Headers.TryAddWithoutValidation("Content-Disposition", "form-data; name=\"cfg_blob\"; filename=\"filename.json\"");
         content.Add(stringContent);
-        await GenericRequestForResultAsString("uiconfig", "update", content, DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInline("user", user)
+        await GenericRequestForResultAsString(ObjectNames.UiConfig, ActionNames.Update, content, DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInline("user", user)
             .AddInline("cfg_name", configName));
     }
 
-    public Task<ConfigDto[]> ReadUiConfig(string user, string configName) => GenericRequestForResultAsJson<ConfigDto[]>("uiconfig", "read", DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInline("user", user)
+    public Task<ConfigDto[]> ReadUiConfig(string user, string configName) => GenericRequestForResultAsJson<ConfigDto[]>(ObjectNames.UiConfig, ActionNames.Read, DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInline("user", user)
         .AddInline("cfg_name", configName));
 
-    public Task<DeviceDto[]> GetDevices(string user, string domain, string? device = null) => GenericRequestForResultAsJson<DeviceDto[]>("device", "read", DictionaryUtils.CreateStringDictionary().AddInline("domain", domain).AddInline("user", user)
+    public Task<DeviceDto[]> GetDevices(string user, string domain, string? device = null) => GenericRequestForResultAsJson<DeviceDto[]>(ObjectNames.Device, ActionNames.Read, DictionaryUtils.CreateStringDictionary().AddInline("domain", domain).AddInline("user", user)
         .AddInlineIfNotDefault("device", device));
 
-    public Task CreateDevice(string user, string domain, string device) => GenericRequestForResultAsString("device", "create", DictionaryUtils.CreateStringDictionary().AddInline("domain", domain).AddInline("user", user)
+    public Task CreateDevice(string user, string domain, string device) => GenericRequestForResultAsString(ObjectNames.Device, ActionNames.Create, DictionaryUtils.CreateStringDictionary().AddInline("domain", domain).AddInline("user", user)
         .AddInline("device", device));
 
-    public Task<CallQueueDto[]> GetCallQueue() => GenericRequestForResultAsJson<CallQueueDto[]>("callqueue", "list", DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain));
+    public Task<CallQueueDto[]> GetCallQueue() => GenericRequestForResultAsJson<CallQueueDto[]>(ObjectNames.CallQueue, ActionNames.List, DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain));
 
-    public Task<Cdr2Dto[]> GetCdr2(string user, string domain, DateTime startDate, DateTime endDate, int limit) => GenericRequestForResultAsJson<Cdr2Dto[]>("cdr2", "read", DictionaryUtils.CreateStringDictionary().AddInline("user", user + "@" + domain).AddInline("domain", domain)
+    public Task<Cdr2Dto[]> GetCdr2(string user, string domain, DateTime startDate, DateTime endDate, int limit) => GenericRequestForResultAsJson<Cdr2Dto[]>(ObjectNames.Cdr2, ActionNames.Read, DictionaryUtils.CreateStringDictionary().AddInline("user", user + "@" + domain).AddInline("domain", domain)
         .AddInline("start_date", string.Format("{0:yyyy-MM-dd HH:mm}", startDate))
         .AddInline("end_date", string.Format("{0:yyyy-MM-dd HH:mm}", endDate))
         .AddInline("limit", limit.ToString()));
 
-    public Task DeleteContact(string user, string? fn, string? ln, string? contactId) => GenericRequestForResultAsString("contact", "delete", DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInline("user", user)
+    public Task DeleteContact(string user, string? fn, string? ln, string? contactId) => GenericRequestForResultAsString(ObjectNames.Contact, ActionNames.Delete, DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInline("user", user)
         .AddInline("first_name", fn)
         .AddInline("last_name", ln)
         .AddInlineIfNotDefault("cfg_uuid", contactId));
 
-    public Task<ContactDto> CreateOrUpdateContact(string user, string? fn, string? ln, string? homePhone = null, string? cellPhone = null, string? workPhone = null, string? email = null, string? fax = null, string? contactId = null) => GenericRequestForResultAsJson<ContactDto>("contact", contactId.IsNullOrEmpty() ? "create" : "update", DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInline("user", user)
+    public Task<ContactDto> CreateOrUpdateContact(string user, string? fn, string? ln, string? homePhone = null, string? cellPhone = null, string? workPhone = null, string? email = null, string? fax = null, string? contactId = null) => GenericRequestForResultAsJson<ContactDto>(ObjectNames.Contact, contactId.IsNullOrEmpty() ? ActionNames.Create : ActionNames.Update, DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInline("user", user)
         .AddInline("first_name", fn)
         .AddInline("last_name", ln)
         .AddInlineIfNotDefault("cfg_hphone", homePhone)
@@ -279,25 +278,25 @@ public partial class RestClient : IDisposable
         .AddInlineIfNotDefault("cfg_fax", fax)
         .AddInlineIfNotDefault("cfg_uuid", contactId));
 
-    public Task<ContactDto[]> ReadContacts(string user, bool includeDomain = true) => GenericRequestForResultAsJson<ContactDto[]>("contact", "read", DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInline("show_domain", includeDomain ? "yes" : "no")
+    public Task<ContactDto[]> ReadContacts(string user, bool includeDomain = true) => GenericRequestForResultAsJson<ContactDto[]>(ObjectNames.Contact, ActionNames.Read, DictionaryUtils.CreateStringDictionary().AddInline("domain", StartupInfo.Domain).AddInline("show_domain", includeDomain ? "yes" : "no")
         .AddInline("user", user));
 
-    public Task<SubscriberDto[]> GetSubscriber(string login) => GenericRequestForResultAsJson<SubscriberDto[]>("subscriber", "read", DictionaryUtils.CreateStringDictionary().AddInline("cfg_login", login));
+    public Task<SubscriberDto[]> GetSubscriber(string login) => GenericRequestForResultAsJson<SubscriberDto[]>(ObjectNames.Subscriber, ActionNames.Read, DictionaryUtils.CreateStringDictionary().AddInline("cfg_login", login));
 
-    public Task Answer(string callId, string userId, string domain) => GenericRequestForResultAsString("call", "answer", DictionaryUtils.CreateStringDictionary().AddInline("cfg_uuid", callId).AddInline("user", userId + "@" + domain)
+    public Task Answer(string callId, string userId, string domain) => GenericRequestForResultAsString(ObjectNames.Call, ActionNames.Answer, DictionaryUtils.CreateStringDictionary().AddInline("cfg_uuid", callId).AddInline("user", userId + "@" + domain)
         .AddInline("entry_action", "yes")
         .AddInline("update_user", userId));
 
-    public Task Hangup(string callId, string userId, string domain) => GenericRequestForResultAsString("call", "disconnect", DictionaryUtils.CreateStringDictionary().AddInline("cfg_uuid", callId).AddInline("user", userId + "@" + domain));
+    public Task Hangup(string callId, string userId, string domain) => GenericRequestForResultAsString(ObjectNames.Call, ActionNames.Disconnect, DictionaryUtils.CreateStringDictionary().AddInline("cfg_uuid", callId).AddInline("user", userId + "@" + domain));
 
-    public Task Hold(string callId, string userId, string domain, bool holdOrig) => GenericRequestForResultAsString("call", holdOrig ? "hold_orig" : "hold_term", DictionaryUtils.CreateStringDictionary().AddInline("cfg_uuid", callId).AddInline("user", userId + "@" + domain));
+    public Task Hold(string callId, string userId, string domain, bool holdOrig) => GenericRequestForResultAsString(ObjectNames.Call, holdOrig ? ActionNames.HoldOrig : ActionNames.HoldTerm, DictionaryUtils.CreateStringDictionary().AddInline("cfg_uuid", callId).AddInline("user", userId + "@" + domain));
 
-    public Task Unhold(string callId, string userId, string domain) => GenericRequestForResultAsString("call", "unhold", DictionaryUtils.CreateStringDictionary().AddInline("cfg_uuid", callId).AddInline("user", userId + "@" + domain));
+    public Task Unhold(string callId, string userId, string domain) => GenericRequestForResultAsString(ObjectNames.Call, ActionNames.Unhold, DictionaryUtils.CreateStringDictionary().AddInline("cfg_uuid", callId).AddInline("user", userId + "@" + domain));
 
-    public Task TransferBlind(string callId, string userId, string domain, string sipDestinationWithoutDomain) => GenericRequestForResultAsString("call", "xfer", DictionaryUtils.CreateStringDictionary().AddInline("cfg_uuid", callId).AddInline("user", userId + "@" + domain)
+    public Task TransferBlind(string callId, string userId, string domain, string sipDestinationWithoutDomain) => GenericRequestForResultAsString(ObjectNames.Call, ActionNames.Xfer, DictionaryUtils.CreateStringDictionary().AddInline("cfg_uuid", callId).AddInline("user", userId + "@" + domain)
         .AddInline("update_user", sipDestinationWithoutDomain.AddPrefix("sip:", StringComparison.OrdinalIgnoreCase) + "@" + StartupInfo.Domain));
 
-    public Task TransferComplete(string heldCallId, string heldHost, string consultCallId, string userId, string domain) => GenericRequestForResultAsString("call", "xfer", DictionaryUtils.CreateStringDictionary().AddInline("cfg_uuid", heldCallId).AddInline("user", userId + "@" + domain)
+    public Task TransferComplete(string heldCallId, string heldHost, string consultCallId, string userId, string domain) => GenericRequestForResultAsString(ObjectNames.Call, ActionNames.Xfer, DictionaryUtils.CreateStringDictionary().AddInline("cfg_uuid", heldCallId).AddInline("user", userId + "@" + domain)
         .AddInline("cfg_uuid_host", heldHost)
         .AddInline("cfg_uuid_join", consultCallId));
 
@@ -307,7 +306,7 @@ public partial class RestClient : IDisposable
         {
             origination = "sip:" + user + "@" + domain;
         }
-        return GenericRequestForResultAsString("call", "call", DictionaryUtils.CreateStringDictionary().AddInline("cfg_origination", origination).AddInline("cfg_uuid", callId)
+        return GenericRequestForResultAsString(ObjectNames.Call, ActionNames.Call, DictionaryUtils.CreateStringDictionary().AddInline("cfg_origination", origination).AddInline("cfg_uuid", callId)
             .AddInline("user", user + "@" + domain)
             .AddInline("entry_action", "yes")
             .AddInline("dst", dst)
