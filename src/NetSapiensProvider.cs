@@ -16,15 +16,12 @@ using UC.Common.Misc;
 using UC.Common.Platform;
 using UC.Common.Platform.Dialogs;
 using UC.Common.Preferences;
-using DtoSubscriber = Device.NetSapiens.Client.DTO.Json.SubscriberDto;
 using DataDirection = UC.Common.DataDirection;
-using Timer = System.Timers.Timer;
 using System.Net.Http;
 using UC.Common.Extensions;
 using System.Text.RegularExpressions;
 using R = UC.Common.Resources.Resources;
 using UC.Common.Configuration;
-using Device.NetSapiens;
 
 namespace Device.NetSapiens
 {
@@ -96,8 +93,8 @@ namespace Device.NetSapiens
         {
             var tag         = CreatePrefTag(username, server);
             var expiredIn   = Preferences.Default.GetDateTime(Branding.NetSapiensConfigKey.ExpiresIn, tag)   ?? DateTime.MaxValue;
-            var accessToken = Preferences.Default.GetString  (Branding.NetSapiensConfigKey.AccessToken, tag) ?? null;
-            var refreshToken= Preferences.Default.GetString  (Branding.NetSapiensConfigKey.RefreshToken, tag)?? null;
+            var accessToken = Preferences.Default.GetString  (Branding.NetSapiensConfigKey.AccessToken, tag);
+            var refreshToken= Preferences.Default.GetString  (Branding.NetSapiensConfigKey.RefreshToken, tag);
 
             return new AccessToken(accessToken, refreshToken, expiredIn);
         }
@@ -108,8 +105,8 @@ namespace Device.NetSapiens
             {
                 var subscriber = (await client.GetSubscriber(credentials.Username))[0];
                 var callingUrl = Branding.Current.TryGetStringOrDefault(Branding.EnvironmentSetting.ExternalCallingUrl, R.EnvironmentCall911ExternalUrl);
-                var trimedUrl = callingUrl.StripPrefix(Branding.NetSapiensProvider.PhoneNumberPrefix, StringComparison.OrdinalIgnoreCase);
-                var prefix = subscriber.CallidNmbr.ToSafeString().StripPrefix(trimedUrl, StringComparison.OrdinalIgnoreCase);
+                var trimmedUrl = callingUrl.StripPrefix(Branding.NetSapiensProvider.PhoneNumberPrefix, StringComparison.OrdinalIgnoreCase);
+                var prefix = subscriber.CallidNmbr.ToSafeString().StripPrefix(trimmedUrl, StringComparison.OrdinalIgnoreCase);
 
                 return new UserProfile
                 {
@@ -117,7 +114,7 @@ namespace Device.NetSapiens
                     Name          = $"{subscriber.FirstName}{Branding.FrameworkSettings.JoinOnChar}{subscriber.LastName}".Trim(),
                     Department    = subscriber.Group,
                     InternalTel   = subscriber.User,
-                    ExternalTel   = $"{Branding.NetSapiensProvider.PhoneNumberPrefix}{trimedUrl}{prefix}",
+                    ExternalTel   = $"{Branding.NetSapiensProvider.PhoneNumberPrefix}{trimmedUrl}{prefix}",
                     Email         = subscriber.Email
                 };
             });
@@ -132,7 +129,7 @@ namespace Device.NetSapiens
                 var populatedFromSubscriber = false;
                 var subscriber = (await client.GetSubscriber(credentials.Username))[0];
 
-                var upphone = Branding.Current.TryGetStringOrDefault(Branding.DeviceSetting.SkipSubscriberCheck, bool.FalseString).ToSafe(false);
+                var skipSubscriberCheck = Branding.Current.TryGetStringOrDefault(Branding.DeviceSetting.SkipSubscriberCheck, bool.FalseString).ToSafe(false);
                 var devices = await client.GetDevices(subscriber.User, subscriber.Domain);
                 var ndpServer = (await client.GetNdpServer((await client.ReadUiConfig(subscriber.User, NdpServerUiConfigName))
                     .FirstOrDefault(c => c.ConfigName == NdpServerUiConfigName)
@@ -160,7 +157,7 @@ namespace Device.NetSapiens
                 var endpoints = default(Dictionary<string, DialingEndpointInfo>);
                 var order   = 0;
 
-                if (!upphone)
+                if (!skipSubscriberCheck)
                 {
                     endpoints = devices
                         .Where(d => !d.UserAgent.IsNullOrEmpty())
@@ -178,7 +175,7 @@ namespace Device.NetSapiens
                         });
 
                     profiles.AddRange(devices
-                        .Where(d => d.SubscriberName.ToString() == subscriber.User)
+                        .Where(d => d.SubscriberName == subscriber.User)
                         .Select(d =>
                         {
                             var useragent = d.UserAgent?.ToLower() ?? string.Empty;
@@ -212,7 +209,7 @@ namespace Device.NetSapiens
                                 endpoints.Remove(d.Aor);
                                 return new DeviceProfile(d.Aor)
                                 {
-                                    Username    = d.AorUser.ToString(),
+                                    Username    = d.AorUser,
                                     Password    = d.AuthenticationKey,
                                     Server      = pbxServer,
                                     Port        = pbxPort,
@@ -252,7 +249,6 @@ namespace Device.NetSapiens
                                 CustomData  = { { Branding.DeviceSetting.PopulateFromSubscriber, bool.TrueString } }
                             }.WithAudioInfo().WithNetworkInfo());
                         }
-                        macaddress = null;
                     }
                 }
 
@@ -378,7 +374,7 @@ namespace Device.NetSapiens
                         if (string.IsNullOrEmpty(accessToken))
                         {
                             // New token 
-                            client = await RestClient.Authenticate(creds.Username, creds.Password, ClientId, ClientSecret, uriProvider, Credentials<T>);
+                            client = await RestClient.Authenticate(creds.Username, creds.Password, ClientId, ClientSecret, uriProvider, AskMfaCode);
                             var info = client.StartupInfo;
                             Preferences.Default.SetString(Branding.NetSapiensConfigKey.AccessToken, info.AccessToken, id);
                             Preferences.Default.SetString(Branding.NetSapiensConfigKey.RefreshToken, info.RefreshToken, id);
@@ -406,7 +402,7 @@ namespace Device.NetSapiens
 
                         try
                         {
-                            using (var client = await RestClient.Authenticate(creds.Username, creds.Password, ClientId, ClientSecret, uriProvider, Credentials<T>))
+                            using (var client = await RestClient.Authenticate(creds.Username, creds.Password, ClientId, ClientSecret, uriProvider, AskMfaCode))
                             {
                                 UpdateStartupInfo(client.StartupInfo, id, creds);
                                 return await func(client);
@@ -425,7 +421,6 @@ namespace Device.NetSapiens
                         }
                     }
                 }
-                uriProvider = null;
             }
             throw new AggregateException(exceptions);
         }
@@ -438,6 +433,6 @@ namespace Device.NetSapiens
             Preferences.Default.SetDateTime(Branding.NetSapiensConfigKey.ExpiresIn, DateTime.UtcNow.AddSeconds(info.ExpiresInSeconds), id);
         }
 
-        internal static Task<string> Credentials<T>() => Platform.Current.ShowInputDialog("NetSapiens Provider", "Unable to authenticate,\nplease enter verification key", Branding.NetSapiensProvider.DefaultCountry);
+        internal static Task<string> AskMfaCode() => Platform.Current.ShowInputDialog("NetSapiens Provider", "Unable to authenticate,\nplease enter verification key", Branding.NetSapiensProvider.DefaultCountry);
     }
 }
