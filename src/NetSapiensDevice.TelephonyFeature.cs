@@ -43,11 +43,11 @@ namespace Device.NetSapiens
 
             private readonly Scheduler _scheduler = new Scheduler();
             private DateTime _lastCall;
-            private string _lastCallid;
+            private string _lastCallId;
 
             public override Call CreateCall(CallUpdateInfo info)
             {
-                return new NetSapiensCall(this, info); ;
+                return new NetSapiensCall(this, info);
             }
 
             public TelephonyFeature(NetSapiensDevice device)
@@ -67,8 +67,7 @@ namespace Device.NetSapiens
                     try
                     {
                         await s!.RestClient!.MakeCall(s.Id, dialingEndpoint.Id, s.Domain, callKey, destination.DialString);
-                        var call = await createCallInfo.Task(5000);
-                        return call;
+                        return await createCallInfo.Task(5000);
                     }
                     finally
                     {
@@ -84,12 +83,10 @@ namespace Device.NetSapiens
                     var callKey = Guid.NewGuid().ToString(NetSapiensProvider.ClientCallKeyFormat);
                     await s!.RestClient!.MakeCall(s.Id, dialingEndpoint.Id, s.Domain, callKey, destination.DialString);
 
-                    var call = CallHub.UpdateCall(new CallUpdateInfo(callKey, CallState.CallingOut)
+                    return CallHub.UpdateCall(new CallUpdateInfo(callKey, CallState.CallingOut)
                     {
                         Direction = CallDirection.Outgoing
                     });
-
-                    return call;
                 });
             }
 
@@ -100,55 +97,53 @@ namespace Device.NetSapiens
 
             protected override Task InnerAnswer(Call call, DialingEndpoint dialingEndpoint)
             {
-                var sessionId = call.Cast<NetSapiensCall>().CurrentState;
-                sessionId.DelayRemoveProcessing = true;// if we answer then we ignore delay remove from transfer
+                var state = call.Cast<NetSapiensCall>().CurrentState;
+                state.DelayRemoveProcessing = true;// if we answer then we ignore delay remove from transfer
 
-                return Device._apiDataLocked.ReaderLock(s => s!.RestClient!.Answer(sessionId.CallId, sessionId.UserId, sessionId.Domain));
+                return Device._apiDataLocked.ReaderLock(s => s!.RestClient!.Answer(state.CallId, state.UserId, state.Domain));
             }
 
             public override Task Hangup(Call call)
             {
-                var sessionId = call.Cast<NetSapiensCall>().CurrentState;
+                var state = call.Cast<NetSapiensCall>().CurrentState;
                 return Device._apiDataLocked.ReaderLockForResult(async s =>
                 {
-                    await s!.RestClient!.Hangup(sessionId.CallId, sessionId.UserId, sessionId.Domain);
+                    await s!.RestClient!.Hangup(state.CallId, state.UserId, state.Domain);
 
-                    var result = CallHub.RemoveCallByHostId(call.HostId);
-
-                    return result;
+                    return CallHub.RemoveCallByHostId(call.HostId);
                 });
             }
 
             public override Task Hold(Call call)
             {
-                var sessionId = call.Cast<NetSapiensCall>().CurrentState;
+                var state = call.Cast<NetSapiensCall>().CurrentState;
                 return Device._apiDataLocked.ReaderLock(async s =>
                 {
-                    await s!.RestClient!.Hold(sessionId.OtherCallId, sessionId.UserId, sessionId.Domain, call.Direction == CallDirection.Incoming);
+                    await s!.RestClient!.Hold(state.OtherCallId, state.UserId, state.Domain, call.Direction == CallDirection.Incoming);
                     CallHub.UpdateCall(new CallUpdateInfo(call.HostId, CallState.OnHold));
                 });
             }
 
             protected override Task InnerUnhold(Call call)
             {
-                var sessionId = call.Cast<NetSapiensCall>().CurrentState;
+                var state = call.Cast<NetSapiensCall>().CurrentState;
                 return Device._apiDataLocked.ReaderLock(async s =>
                 {
-                    await s!.RestClient!.Unhold(sessionId.OtherCallId, sessionId.UserId, sessionId.Domain);
+                    await s!.RestClient!.Unhold(state.OtherCallId, state.UserId, state.Domain);
                     CallHub.UpdateCall(new CallUpdateInfo(call.HostId, CallState.Answered));
                 });
             }
 
             public override Task Deflect(Call call, PreparedNumber destination)
             {
-                var sessionId = call.Cast<NetSapiensCall>().CurrentState;
-                return Device._apiDataLocked.ReaderLock(s => s!.RestClient!.TransferBlind(sessionId.OtherCallId, sessionId.UserId, sessionId.Domain, destination.DialString));
+                var state = call.Cast<NetSapiensCall>().CurrentState;
+                return Device._apiDataLocked.ReaderLock(s => s!.RestClient!.TransferBlind(state.OtherCallId, state.UserId, state.Domain, destination.DialString));
             }
 
             public override Task TransferBlind(Call call, PreparedNumber destination, DialingEndpoint dialingEndpoint)
             {
-                var sessionId = call.Cast<NetSapiensCall>().CurrentState;
-                return Device._apiDataLocked.ReaderLock(s => s!.RestClient!.TransferBlind(sessionId.OtherCallId, sessionId.UserId, sessionId.Domain, destination.DialString));
+                var state = call.Cast<NetSapiensCall>().CurrentState;
+                return Device._apiDataLocked.ReaderLock(s => s!.RestClient!.TransferBlind(state.OtherCallId, state.UserId, state.Domain, destination.DialString));
             }
 
             public override Task TransferComplete(Call heldcall, Call consultcall)
@@ -299,7 +294,7 @@ namespace Device.NetSapiens
                         dnis = outgoingPendingCallInfo.Number;
                 }
 
-                if (dnis == this.Device.OwnerContactExt.DialString || NetSapiensProvider.E164PlusPrefix + dnis == this.Device.OwnerContactExt.Tel)
+                if (dnis == Device.OwnerContactExt.DialString || NetSapiensProvider.E164PlusPrefix + dnis == Device.OwnerContactExt.Tel)
                 {
                     dnis = Device.OwnerContactInt.Tel;
                 }
@@ -331,7 +326,7 @@ namespace Device.NetSapiens
                         state = CallState.Ringing;
 
                         _lastCall = DateTime.Now;
-                        _lastCallid = callid;
+                        _lastCallId = callid;
 
                         break;
                     case NetSapiensProvider.CallActionProgressing:
@@ -348,7 +343,7 @@ namespace Device.NetSapiens
                         state = CallState.AnsweredElsewhere;
 
                         _lastCall = DateTime.Now;
-                        _lastCallid = callid;
+                        _lastCallId = callid;
 
                         if (termInfo.ToUri.Equals(NetSapiensProvider.CallInfoPark, StringComparison.OrdinalIgnoreCase))
                         {
@@ -358,7 +353,7 @@ namespace Device.NetSapiens
                         break;
                     case NetSapiensProvider.CallActionHoldStart:
                         if ((DateTime.Now - _lastCall).TotalSeconds < 10
-                            && _lastCallid != callid)
+                            && _lastCallId != callid)
                         {
                             // ignore as ringings are multiplied up
                             return;
@@ -413,30 +408,30 @@ namespace Device.NetSapiens
                 }
             }
 
-            private System.ValueTuple<string, string> ExtractDomainFromAni(string ani)
+            private (string, string) ExtractDomainFromAni(string ani)
             {
                 if (ani == NetSapiensProvider.ParkCallActionAni)
                 {
-                    return new System.ValueTuple<string, string>(NetSapiensProvider.NumberNoName, NetSapiensProvider.NumberNoName);
+                    return (NetSapiensProvider.NumberNoName, NetSapiensProvider.NumberNoName);
                 }
                 else if (ani.EndsWith(NetSapiensProvider.SipSuffix))
                 {
-                    return new System.ValueTuple<string, string>(ani.Substring(0, ani.Length - NetSapiensProvider.SipSuffix.Length), "Anonymous");
+                    return (ani.Substring(0, ani.Length - NetSapiensProvider.SipSuffix.Length), NetSapiensProvider.AnonymousCallerIdName);
                 }
                 else if (ani.EndsWith(NetSapiensProvider.TelSuffix))
                 {
-                    return new System.ValueTuple<string, string>(ani.Substring(0, ani.Length - 1), NetSapiensProvider.NumberTelUri);
+                    return (ani.Substring(0, ani.Length - 1), NetSapiensProvider.NumberTelUri);
                 }
                 else if (ani.EndsWith(NetSapiensProvider.SipSuffix2))
                 {
-                    return new System.ValueTuple<string, string>(ani.Substring(0, ani.Length - 1), NetSapiensProvider.NumberTelUri);
+                    return (ani.Substring(0, ani.Length - 1), NetSapiensProvider.NumberTelUri);
                 }
                 else if (ani.EndsWith(NetSapiensProvider.SipSuffix3))
                 {
-                    return new System.ValueTuple<string, string>(ani.Substring(0, ani.Length - 2), NetSapiensProvider.NumberSipUri);
+                    return (ani.Substring(0, ani.Length - 2), NetSapiensProvider.NumberSipUri);
                 }
 
-                return new System.ValueTuple<string, string>(ani, NetSapiensProvider.NumberNoName);
+                return (ani, NetSapiensProvider.NumberNoName);
             }
 
             public void Dispose()
@@ -476,7 +471,7 @@ namespace Device.NetSapiens
                     var task = await System.Threading.Tasks.Task.WhenAny(_tcs.Task, timeoutTask);
                     if (task == timeoutTask)
                     {
-                        throw new TimeoutException(string.Format(UC.Common.Galnotec.TimeoutExceptionPattern, CallKey, timeout));
+                        throw new TimeoutException(string.Format(Galnotec.TimeoutExceptionPattern, CallKey, timeout));
                     }
 
                     return await _tcs.Task;
