@@ -22,7 +22,7 @@ namespace Device.NetSapiens
 
             private CallQueueDto[] _queues = null!;
             private bool _deviceRequiredForLogin;
-            private readonly Dictionary<string, HashSet<string>> _usersInQueue = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+            private readonly Dictionary<string, HashSet<string>> _devicesInQueue = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
 
             public AgentFeature(NetSapiensDevice device) : base(device)
             {
@@ -40,7 +40,7 @@ namespace Device.NetSapiens
                     }
 
                     var config = await s.RestClient!.ReadUiConfig(s.Id, DeviceRequiredForLoginConfigName);
-                    _deviceRequiredForLogin = config.FirstOrDefault(o => o.ConfigName == "PORTAL_CALL_QUEUE_GRANULAR_LOGIN")?.ConfigValue.Equals("YES", StringComparison.OrdinalIgnoreCase) ?? false;
+                    _deviceRequiredForLogin = config.FirstOrDefault(o => o.ConfigName == DeviceRequiredForLoginConfigName)?.ConfigValue.Equals("YES", StringComparison.OrdinalIgnoreCase) ?? false;
 
                     var queues = new List<CallQueueDto>();
                     var allQueues = await s.RestClient.GetCallQueue();
@@ -63,7 +63,7 @@ namespace Device.NetSapiens
                             foreach (var q in allQueues.Where(o => agentDeviceIdentifiers.Contains(o.QueueName)))
                             {
                                 queues.Add(q);
-                                _usersInQueue.GetOrAdd(q.QueueName!, () => new HashSet<string>()).Add(device.Aor!);
+                                _devicesInQueue.GetOrAdd(q.QueueName!, () => new HashSet<string>()).Add(device.Aor!);
                             }
                         }
                         catch
@@ -91,7 +91,7 @@ namespace Device.NetSapiens
                         foreach(var agentQueue in agentQueues.ToEnumerableWithNullCheck().Where(o => o.EntryDevice?.Equals("call-queue") != true))
                         {
                             var entryOption = agentQueue.EntryOption.ToStringEmptyIfNull();
-                            var state = entryOption.Equals("yes", StringComparison.OrdinalIgnoreCase) || entryOption.Equals("pause", StringComparison.OrdinalIgnoreCase);
+                            var state = entryOption.Equals(NetSapiensProvider.EntryOptionYes, StringComparison.OrdinalIgnoreCase) || entryOption.Equals("pause", StringComparison.OrdinalIgnoreCase);
 
                             if (!statesPerQueue.TryGetValue(agentQueue.QueueList, out var currentState) || !currentState)
                             {
@@ -122,11 +122,11 @@ namespace Device.NetSapiens
             {
                 await Device._apiDataLocked.ReaderLock(async s =>
                 {
-                    var users = _usersInQueue[callCenter.Id];
-                    var device = _deviceRequiredForLogin ? callCenter.Id : null;
-                    var userId = _deviceRequiredForLogin ? s!.LoadInfo.Username : NetSapiensProvider.NumberActiveAlways;
+                    var devices = _devicesInQueue[callCenter.Id];
+                    var queue = _deviceRequiredForLogin ? callCenter.Id : null;
+                    var entryAction = _deviceRequiredForLogin ? s!.LoadInfo.Username : NetSapiensProvider.NumberActiveAlways;
 
-                    await Task.WhenAll(users.Select(o => s!.RestClient!.UpdateAgentState(o, userId, NetSapiensProvider.EntryOptionYes, device)));
+                    await Task.WhenAll(devices.Select(o => s!.RestClient!.UpdateAgentState(o, entryAction, NetSapiensProvider.EntryOptionYes, queue)));
                 });
 
                 await RequestGetCallQueueInfo();
@@ -134,14 +134,14 @@ namespace Device.NetSapiens
 
             public override async Task Unjoin(CallCenter callCenter)
             {
-                await Device._apiDataLocked.ReaderLock(async o =>
+                await Device._apiDataLocked.ReaderLock(async s =>
                 {
-                    var users = _usersInQueue[callCenter.Id];
+                    var devices = _devicesInQueue[callCenter.Id];
 
-                    var device = _deviceRequiredForLogin ? callCenter.Id : null;
-                    var userId = _deviceRequiredForLogin ? o!.LoadInfo.Username : NetSapiensProvider.NumberActiveAlways;
+                    var queue = _deviceRequiredForLogin ? callCenter.Id : null;
+                    var entryAction = _deviceRequiredForLogin ? s!.LoadInfo.Username : NetSapiensProvider.NumberActiveAlways;
 
-                    await Task.WhenAll(users.Select(u => o!.RestClient!.UpdateAgentState(u, userId, NetSapiensProvider.EntryOptionNo, device)));
+                    await Task.WhenAll(devices.Select(o => s!.RestClient!.UpdateAgentState(o, entryAction, NetSapiensProvider.EntryOptionNo, queue)));
                 });
 
                 await RequestGetCallQueueInfo();
