@@ -29,12 +29,10 @@ namespace Device.NetSapiens
 
                     var cdrs = await s!.RestClient!.GetCdr2(s.Id, s.Domain, start, end, 50);
 
-                    var callHistory = cdrs
+                    return cdrs
                         .Where(o => !o.CdrId.IsNullOrEmpty() && !o.OrigToUri.SafeStartsWith(NetSapiensProvider.ParkCallFromUri, StringComparison.OrdinalIgnoreCase))
                         .Select(o => CreateCallHistory(o))
                         .ToArray();
-
-                    return callHistory;
                 });
             }
 
@@ -66,7 +64,6 @@ namespace Device.NetSapiens
                 }
 
                 return numString;
-
             }
 
             private CallHistoryItem CreateCallHistory(Client.DTO.Json.Cdr2Dto c)
@@ -79,7 +76,7 @@ namespace Device.NetSapiens
                 var callerIdContact = Device.CreateContact(new ContactInfo(callerIdNumber));
                 var calledContact = Device.CreateContact(new ContactInfo(calledNumber));
 
-                var history = new CallHistoryItem(c.CdrId!)
+                return new CallHistoryItem(c.CdrId!)
                 {
                     StartTimeUtc = DateTimeUtils.DateTimeFromUnixTimestampSeconds(c.TimeStart),
                     Duration = TimeSpan.FromSeconds(c.Duration),
@@ -88,8 +85,6 @@ namespace Device.NetSapiens
                     CallerContact = callerIdContact,
                     IsAnswered = !isMissed
                 };
-
-                return history;
             }
         }
     }

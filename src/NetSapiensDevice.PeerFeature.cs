@@ -22,7 +22,6 @@ namespace Device.NetSapiens
                 throw new NotSupportedException();
             }
 
-
             public override Task<Peer[]> FetchPeers()
             {
                 return Device._apiDataLocked.ReaderLockForResult(async s =>
@@ -62,9 +61,7 @@ namespace Device.NetSapiens
                     }
                 });
 
-                var peer = new Peer(this, p.Uid!, contact, p.Email!, p.Email);
-
-                return peer;
+                return new Peer(this, p.Uid!, contact, p.Email!, p.Email);
             }
         }
     }
