@@ -1,14 +1,13 @@
 using System.Linq;
-
-using Common = UC.Common;
-using UCDevice = UC.Common.Device;
-using UCExtensions = UC.Common.Extensions;
-using uc = UC.Common.Device.Features;
-using UCMisc = UC.Common.Misc;
+using UC.Common;
+using UC.Common.Device;
+using UC.Common.Device.Features;
+using UC.Common.Extensions;
+using UC.Common.Misc;
 
 namespace Device.NetSapiens
 {
-    public class NetSapiensCall : UCDevice.Call
+    public class NetSapiensCall : Call
     {
         public class StateObject
         {
@@ -27,62 +26,50 @@ namespace Device.NetSapiens
             public bool DelayRemoveProcessing { get; set; }
         }
 
-        private StateObject m_CurrentState;
-
         public override bool AnswerRequiresPrimary => true;
 
-        protected internal NetSapiensCall(uc.ITelephonyFeature parent, UCDevice.CallUpdateInfo info) : base(parent, info)
+        protected internal NetSapiensCall(ITelephonyFeature parent, CallUpdateInfo info) : base(parent, info)
         {
-            CurrentState = UCExtensions.ObjectExtensions.Cast<StateObject>(info.Data);
+            CurrentState = info.Data.Cast<StateObject>();
         }
 
-        public StateObject CurrentState
+        public StateObject CurrentState { get; private set; }
+
+        public override CallAction Actions
         {
             get
             {
-                return m_CurrentState;
-            }
-            private set
-            {
-                m_CurrentState = value;
-            }
-        }
-
-        public override Common.CallAction Actions
-        {
-            get
-            {
-                Common.CallAction actions = base.Actions;
+                CallAction actions = base.Actions;
 
                 if (Aors.Any(s => s.Contains("AUTO_EXT")))
                 {
-                    actions &= ~Common.CallAction.Drop;
-                    actions &= ~Common.CallAction.Transfer;
-                    actions &= ~Common.CallAction.IndirectTransfer;
+                    actions &= ~CallAction.Drop;
+                    actions &= ~CallAction.Transfer;
+                    actions &= ~CallAction.IndirectTransfer;
                 }
 
-                if (CallState == Common.CallState.OnHold)
+                if (CallState == CallState.OnHold)
                 {
-                    actions &= ~Common.CallAction.Hold;
+                    actions &= ~CallAction.Hold;
                 }
 
-                if (CallState == Common.CallState.Connected)
+                if (CallState == CallState.Connected)
                 {
-                    actions &= ~Common.CallAction.Unhold;
+                    actions &= ~CallAction.Unhold;
                 }
 
-                actions &= ~Common.CallAction.OpenPark;
-                actions &= ~Common.CallAction.Park;
+                actions &= ~CallAction.OpenPark;
+                actions &= ~CallAction.Park;
 
                 return actions;
             }
         }
 
-        public override UCMisc.UpdateResult Update(UCDevice.CallUpdateInfo info)
+        public override UpdateResult Update(CallUpdateInfo info)
         {
-            UCMisc.UpdateResult result = base.Update(info);
+            UpdateResult result = base.Update(info);
 
-            StateObject state = UCExtensions.ObjectExtensions.Cast<StateObject>(info.Data);
+            StateObject state = info.Data.Cast<StateObject>();
 
             if (state != null)
             {
