@@ -79,7 +79,5 @@ namespace Device.NetSapiens
 		}
 
 		public string BaseUri { get { return _resolverIndex >= 0 && _resolverIndex < ResolvedUris.Length ? ResolvedUris[_resolverIndex] : null; } }
-
-
 	}
 }
